@@ -103,13 +103,13 @@ namespace MIRIVO.Bg.Updater
         private static string ResolveLocalFilePath(string relativePath)
         {
             // Trimming the separator lets the prefix check below add exactly one.
-            string localFolder = Path.GetFullPath(ApplicationData.Current.LocalFolder.Path).TrimEnd('\\');
-            string fullPath = Path.GetFullPath(localFolder + "\\" + relativePath);
+            string localFolder = Path.GetFullPath(ApplicationData.Current.LocalFolder.Path).TrimEnd(Path.DirectorySeparatorChar);
+            string fullPath = Path.GetFullPath(localFolder + Path.DirectorySeparatorChar + relativePath);
 
             // The trailing separator in the prefix test keeps a sibling folder whose name merely
             // starts with the local folder name from passing, and GetFullPath above has already
             // collapsed any ".." segments, so "..\x.exe" resolves outside and is rejected here.
-            if (!fullPath.StartsWith(localFolder + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!fullPath.StartsWith(localFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Installer path is outside the local folder.");
             }
