@@ -62,7 +62,7 @@ namespace MIRIVO.Bg.Updater
 
                     try
                     {
-                        Process updateProcess = new Process();
+                        using Process updateProcess = new Process();
                         updateProcess.StartInfo.FileName = ResolveLocalFilePath(data);
 
                         updateProcess.Start();
