@@ -21,7 +21,6 @@ namespace Windows.ApplicationModel.AppService
 {
     public enum AppServiceConnectionStatus
     {
-        Success,
         Unknown
     }
 
